@@ -1,7 +1,10 @@
 #!/usr/bin/env bash
-# Builds the client, runs it as a user would and checks what it prints.
+# Builds the client and the server stand-in, runs the client as a user would and checks what it prints.
 cd "$(dirname "$0")/.."
-dotnet build src -nologo -v q > /dev/null || { echo "build failed"; exit 1; }
+for project in src stubs
+do
+    dotnet build $project -nologo -v q > /dev/null || { echo "build of $project failed"; exit 1; }
+done
 pass=0
 fail=0
 
@@ -63,6 +66,41 @@ s.sendto(b"BUSY", s.recvfrom(100)[1])'
 client 127.0.0.1 47902 LOCK
 said "^Token grab failure: BUSY$"
 result "a reply that is no token is a token grab failure"
+
+serve "$logs/server" stubs/bin/Debug/net10.0/Server 47903 secret
+server=$!
+trap 'kill $server 2> /dev/null; rm -rf "$logs"' EXIT
+
+client 127.0.0.1 47903 SHUTDOWN secret
+said "^Server Response: OK: SHUTDOWN$"
+result "SHUTDOWN with the right password is accepted"
+
+client 127.0.0.1 47903 SHUTDOWN wrong
+said "^Server Response: ERROR: Bad signature$"
+result "SHUTDOWN with a wrong password is refused"
+
+client 127.0.0.1 47903 "MESSAGE:hello there" secret
+said "^Server Response: OK: MESSAGE$" && grep -q "^Message: hello there$" "$logs/server"
+result "MESSAGE is accepted and its text shows on the server"
+
+client 127.0.0.1 47903 CHANGEPASS:new secret
+client 127.0.0.1 47903 LOCK new
+said "^Server Response: OK: LOCK$"
+result "after CHANGEPASS the new password is accepted"
+
+client 127.0.0.1 47903 REMOVEPASS new
+client 127.0.0.1 47903 SLEEP
+said "^Server Response: OK: SLEEP$"
+result "after REMOVEPASS no password is accepted"
+
+client 127.0.0.1 47903 EXIT
+for i in $(seq 50)
+do
+    kill -0 $server 2> /dev/null || break
+    sleep 0.1
+done
+said "^Server Response: OK: EXIT$" && ! kill -0 $server 2> /dev/null
+result "EXIT is answered and the server ends"
 
 echo "$pass passed, $fail failed"
 [ $fail -eq 0 ]
