@@ -34,12 +34,13 @@ result()
     fi
 }
 
-# serve LOG COMMAND...: starts COMMAND in the background and waits for its first line in LOG
+# serve LOG COMMAND...: starts COMMAND in the background, for the exit trap to end, and waits for its first line in LOG
 serve()
 {
     log=$1
     shift
     "$@" > "$log" &
+    started="$started $!"
     for i in $(seq 100)
     do
         [ -s "$log" ] && return
@@ -48,7 +49,7 @@ serve()
 }
 
 logs=$(mktemp -d)
-trap 'rm -rf "$logs"' EXIT
+trap 'kill $started 2> /dev/null; rm -rf "$logs"' EXIT
 
 client
 said "^Command list: SHUTDOWN, RESTART, LOCK, SLEEP, HIBERNATE, LOGOFF, EXIT, REMOVEPASS, CHANGEPASS:newpassword, MESSAGE:messagetosend$"
@@ -69,7 +70,6 @@ result "a reply that is no token is a token grab failure"
 
 serve "$logs/server" stubs/bin/Debug/net10.0/Server 47903 secret
 server=$!
-trap 'kill $server 2> /dev/null; rm -rf "$logs"' EXIT
 
 client 127.0.0.1 47903 SHUTDOWN secret
 said "^Server Response: OK: SHUTDOWN$"
