@@ -23,7 +23,6 @@ namespace NetSleep_Client_CLI
             Console.WriteLine("NetSleep Client CLI Windows v1.3.0 - Copyright (c) 2026 Example Software | example-software.example | Coded By: John Doe");
             string password = "";
             string targetHost = args[0];
-            int port = int.Parse(args[1]);
             string command = args[2];
 
             if (args.Length == 4)
@@ -33,6 +32,8 @@ namespace NetSleep_Client_CLI
 
             try
             {
+                int port = int.Parse(args[1]);
+
                 // One socket serves both exchanges, so both replies arrive on the local port that
                 // the first send bound.
                 using (UdpClient client = new UdpClient())
@@ -60,10 +61,10 @@ namespace NetSleep_Client_CLI
                     string token = tokenResp.Substring(6);
 
                     // Removing the password is sent as a change to an empty password
-                    if (command.IndexOf("REMOVEPASS", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (command.Equals("REMOVEPASS", StringComparison.OrdinalIgnoreCase))
                     {
-                        // This replaces the whole argument, so any command containing REMOVEPASS
-                        // in any letter case is sent as this.
+                        // Only REMOVEPASS itself, in any letter case, is sent as this, so a
+                        // MESSAGE that contains the word is sent as it is.
                         command = "CHANGEPASS:";
                     }
 
@@ -86,8 +87,8 @@ namespace NetSleep_Client_CLI
             }
             catch (Exception ex)
             {
-                // Receive timeouts after 5 seconds and socket errors end here, and nothing is
-                // retried.
+                // A port that is no number, receive timeouts after 5 seconds and socket errors
+                // end here, and nothing is retried.
                 Console.WriteLine("Error: " + ex.Message);
             }
         }

@@ -79,9 +79,9 @@ client 127.0.0.1 47903 SHUTDOWN wrong
 said "^Server Response: ERROR: Bad signature$"
 result "SHUTDOWN with a wrong password is refused"
 
-client 127.0.0.1 47903 "MESSAGE:hello there" secret
-said "^Server Response: OK: MESSAGE$" && grep -q "^Message: hello there$" "$logs/server"
-result "MESSAGE is accepted and its text shows on the server"
+client 127.0.0.1 47903 "MESSAGE:please do not removepass" secret
+said "^Server Response: OK: MESSAGE$" && grep -q "^Message: please do not removepass$" "$logs/server"
+result "MESSAGE, even one that names removepass, is accepted and its text shows on the server"
 
 client 127.0.0.1 47903 CHANGEPASS:new secret
 client 127.0.0.1 47903 LOCK new
